@@ -1,0 +1,23 @@
+namespace QuaroFen.Tortenix.Workbench.Core.Cards.Models
+{
+    using QuaroFen.Tortenix.Workbench.Core.Cards.Capabilities;
+    using QuaroFen.Tortenix.Workbench.Core.Cards.Models.BaseClasses;
+    using QuaroFen.Tortenix.Workbench.Core.Readers.ReaderAPIs;
+
+    /// <summary>
+    /// A card model for high frequency, contactless cards.
+    /// </summary>
+    internal class HfClCardModel : IdentifiableCardModel
+    {
+        /// <summary>
+        /// Creates a new <see cref="HfClCardModel"/>.
+        /// </summary>
+        /// <param name="atrModel">The <see cref="IAtrModel"/> associated with this card model.</param>
+        /// <param name="readerApi">The <see cref="IReaderApi"/> used to communicate with one or more cards.</param>
+        /// <param name="cardCapabilitiesFactory">The <see cref="ICardCapabilitiesFactory"/> used to determine supported applets on a card.</param>
+        public HfClCardModel(IAtrModel atrModel, IReaderApi readerApi, ICardCapabilitiesFactory cardCapabilitiesFactory)
+            : base(atrModel, readerApi, cardCapabilitiesFactory)
+        {
+        }
+    }
+}
