@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using QuaroFen.Tortenix.Workbench.Core.Utilities;
 using QuaroFen.Tortenix.Workbench.Core.Utilities.Interop;
+using Guard = QuaroFen.Tortenix.Workbench.Core.Utilities.Guard;
 using HidSharp;
 
 namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.HumanInterfaceDevice
