@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using QuaroFen.Tortenix.Workbench.Core.Utilities;
-using QuaroFen.Tortenix.Workbench.Core.Utilities.Interop;
 
 namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api
 {

@@ -26,5 +26,16 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api
 
             return error.GetDescription();
         }
+
+        /// <summary>
+        /// Turns a failing return code into a <see cref="PcScException"/>.
+        /// </summary>
+        public static void ThrowOnError(PcScError result)
+        {
+            if (result != PcScError.ScardSSuccess)
+            {
+                throw new PcScException(result);
+            }
+        }
     }
 }

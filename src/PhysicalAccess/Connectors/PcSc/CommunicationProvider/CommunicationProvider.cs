@@ -4,6 +4,7 @@ using System.Linq;
 using NLog;
 using QuaroFen.Tortenix.Workbench.Core.DiagnosticLogs;
 using QuaroFen.Tortenix.Workbench.Core.Utilities;
+using Guard = QuaroFen.Tortenix.Workbench.Core.Utilities.Guard;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.ResourceManager;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.SmartCardConnection;

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using QuaroFen.Tortenix.Workbench.Core.DiagnosticLogs;
+using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api;
+using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.CommunicationProvider;
+using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.ResourceManager;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuaroFen.Tortenix.Workbench.Core.Tests
+{
+    /// <summary>
+    /// The readers of the stand-in PC/SC service (stubs/pcsclite), written to the file that the
+    /// test command names before any PC/SC call, and the folder where the devices write.
+    /// </summary>
+    internal static class StandIn
+    {
+        public const string Apollo5127 = "HID Global OMNIKEY 5127 CK Mini 0";
+        public const string Apollo5127ForSe = "HID Global OMNIKEY 5127 CK Mini 1";
+        public const string Apollo5427 = "HID Global OMNIKEY 5427 CK 0";
+        public const string Aviator5022 = "HID Global OMNIKEY 5022 Smart Card Reader 0";
+        public const string Aviator3x21 = "HID Global OMNIKEY 3x21 Smart Card Reader 0";
+        public const string FujitsuD323 = "Fujitsu D323 Smartcard Reader 0";
+        public const string GenericSc = "HID Global Generic USB Smart Card Reader 0";
+        public const string UnknownVendor = "ACME Contact Reader 0";
+        public const string WithCard = "HID Global OMNIKEY 5422 Smartcard Reader 0";
+        public const string CardAtr = "3B8F8001804F0CA000000306030001000000006A";
+
+        public static readonly string OutFolder = Environment.GetEnvironmentVariable("PCSC_STANDIN_OUT");
+
+        static StandIn()
+        {
+            var readers = Environment.GetEnvironmentVariable("PCSC_STANDIN_READERS");
+            Directory.CreateDirectory(Path.GetDirectoryName(readers));
+            if (Directory.Exists(OutFolder))
+            {
+                Directory.Delete(OutFolder, true);
+            }
+
+            File.WriteAllLines(readers, new[]
+            {
+                $"{Apollo5127}|HID Global|APOLLO|SN5127|OMNIKEY 5127 CK Mini|",
+                $"{Apollo5127ForSe}|HID Global|APOLLO|SN5127SE|OMNIKEY 5127 CK Mini|",
+                $"{Apollo5427}|HID Global|APOLLO|SN5427|OMNIKEY 5427 CK|",
+                $"{Aviator5022}|HID Global|AVIATOR|SN5022|OMNIKEY 5022|",
+                $"{Aviator3x21}|HID Global|AVIATOR|SN3021|OMNIKEY 3021|",
+                $"{FujitsuD323}|FUJITSU|AVIATOR|SND323|D323|",
+                $"{GenericSc}|HID Global|AVIATOR|SNGEN|Generic USB Smart Card Reader|",
+                $"{UnknownVendor}|ACME|AVIATOR|SNACME|ACME|",
+                $"{WithCard}|HID Global|AVIATOR|SN5422|OMNIKEY 5422|{CardAtr}",
+            });
+        }
+
+        public static SmartCardResourceManagerContextFactory ContextFactory() => new SmartCardResourceManagerContextFactory(new PcScApiFactory());
+
+        /// <summary>
+        /// The provider as the library's entry creates it.
+        /// </summary>
+        public static CommunicationProvider Provider() => new CommunicationProvider(ContextFactory(), new DiagnosticLogger());
+
+        public static string OutFile(string name) => Path.Combine(OutFolder, name);
+    }
+}
