@@ -433,6 +433,7 @@ static int body(const unsigned char *c, DWORD n, const unsigned char **d, DWORD 
     *lc = 0;
     if (n <= 5 || n == 7) return n >= 4; /* no data, maybe Le */
     if (c[4]) return (*lc = c[4]) + 5 <= n;
+    if (n < 7) return 0;
     *d = c + 7;
     *lc = (DWORD)c[5] << 8 | c[6];
     return 7 + *lc <= n;
@@ -631,7 +632,9 @@ static int scan(SCARD_READERSTATE *rs, DWORD n) {
 EXPORT LONG SCardGetStatusChange(SCARDCONTEXT hContext, DWORD dwTimeout, SCARD_READERSTATE *rgReaderStates,
                                  DWORD cReaders) {
     int forever = dwTimeout >= 0xFFFFFFFFUL;
-    long long end = now_ms() + (forever ? 0 : (long long)dwTimeout), left; context_t *c; unsigned cancel;
+    long long end = now_ms() + (forever ? 0 : (long long)dwTimeout), left;
+    context_t *c;
+    unsigned cancel;
     enter();
     if (!(c = find_ctx(hContext))) return leave(E_INVALID_HANDLE);
     if (cReaders && !rgReaderStates) return leave(E_INVALID_PARAMETER);

@@ -5,6 +5,7 @@ using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.CommunicationProvider;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.ResourceManager;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.SmartCardConnection;
+using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Requests;
 using QuaroFen.Tortenix.Workbench.Core.Utilities;
 using Xunit;
 
@@ -47,6 +48,23 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             connection.Failures.Enqueue(PcScError.ScardEInvalidHandle);
             Assert.Throws<PcScException>(() => provider.Transmit("reader", GetSerialNumber));
             Assert.Equal(5, connection.Transmits);
+        }
+
+        [Fact]
+        public void RequestsGoAsEscapeCommandsInDirectModeOnly()
+        {
+            foreach (var (mode, expected) in new[] { (AccessMode.Direct, "escape"), (AccessMode.Shared, "transmit"), (AccessMode.Exclusive, "transmit") })
+            {
+                var connection = new FlakyConnection { AccessMode = mode };
+                var provider = new CommunicationProvider(new ContextFactory(connection), new DiagnosticLogger());
+                provider.Connect("reader", mode, ProtocolId.T1);
+                var request = new Request(GetSerialNumber);
+
+                provider.SendRequest("reader", request);
+
+                Assert.Equal(expected, Assert.Single(connection.Calls));
+                Assert.False(request.CheckAndDecodeResponse().IsError);
+            }
         }
 
         [Fact]
@@ -105,19 +123,21 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         }
 
         /// <summary>
-        /// A connection whose transmissions fail with the queued codes, then answer 90 00.
+        /// A connection that records how commands go, and whose transmissions fail with the queued codes, then answer 90 00.
         /// </summary>
         private sealed class FlakyConnection : ISmartCardConnection
         {
             public Queue<PcScError> Failures { get; } = new Queue<PcScError>();
 
-            public int Transmits { get; private set; }
+            public List<string> Calls { get; } = new List<string>();
+
+            public int Transmits => Calls.Count;
 
             public bool IsInvalid => false;
 
             public bool IsClosed => false;
 
-            public AccessMode AccessMode => AccessMode.Shared;
+            public AccessMode AccessMode { get; set; } = AccessMode.Shared;
 
             public ProtocolId ActiveProtocol => ProtocolId.T1;
 
@@ -129,13 +149,17 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 
             public byte[] Transmit(byte[] command)
             {
-                Transmits++;
+                Calls.Add("transmit");
                 return Failures.Count > 0 ? throw new PcScException(Failures.Dequeue()) : new byte[] { 0x90, 0x00 };
             }
 
             public void Reconnect(CardAction cardAction, AccessMode accessMode, ProtocolId protocol) => throw new NotSupportedException();
 
-            public byte[] SendEscapeCommand(byte[] command) => throw new NotSupportedException();
+            public byte[] SendEscapeCommand(byte[] command)
+            {
+                Calls.Add("escape");
+                return new byte[] { 0x90, 0x00 };
+            }
 
             public byte[] Control(uint controlCode, byte[] command) => throw new NotSupportedException();
 
