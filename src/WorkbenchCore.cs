@@ -11,6 +11,11 @@ using QuaroFen.Tortenix.Workbench.Core.Readers.Capabilities;
 using QuaroFen.Tortenix.Workbench.Core.Readers.Models;
 using QuaroFen.Tortenix.Workbench.Core.Readers.ModelService;
 using QuaroFen.Tortenix.Workbench.Core.Readers.ReaderAPIs;
+using QuaroFen.Tortenix.Workbench.Core.Readers.Update;
+using QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager;
+using QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implementations.Apollo;
+using QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implementations.SEProcessor;
+using QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManagers.Implementations.Apollo;
 using QuaroFen.Tortenix.Workbench.Core.Utilities.Interop;
 
 namespace QuaroFen.Tortenix.Workbench.Core
@@ -22,6 +27,8 @@ namespace QuaroFen.Tortenix.Workbench.Core
     public sealed class WorkbenchCore : IDisposable
     {
         private readonly TrackingStrategy _hidTracking;
+        private readonly IReaderUpdateService _readerUpdateService;
+        private bool _readersWatched;
 
         public WorkbenchCore()
         {
@@ -50,6 +57,14 @@ namespace QuaroFen.Tortenix.Workbench.Core
                 },
                 new CardModelFactory(new CardCapabilitiesFactory()));
 
+            ReadersService = new ReadersService(ContextFactory, ModelService, CommunicationProvider, diagnosticLogger);
+            _readerUpdateService = new ReaderUpdateService(
+                ReadersService,
+                new IFirmwareUpdateManager[] { new FirmwareUpdateManager(ReadersService, diagnosticLogger) },
+                new IConfigurationUpdateManager[] { new ConfigurationUpdateManager(ReadersService, diagnosticLogger) },
+                new ISEProcessorUpdateManager[] { new SEProcessorUpdateManager(ReadersService, diagnosticLogger) },
+                new ICustomConfigurationUpdateManager[] { new CustomConfigurationUpdateManager(ReadersService, diagnosticLogger) });
+
             _hidTracking = new LinuxHidTrackingStrategy(new DeviceFactory(new AppEnvironmentInformationProvider()));
         }
 
@@ -58,6 +73,29 @@ namespace QuaroFen.Tortenix.Workbench.Core
         internal ICommunicationProvider CommunicationProvider { get; }
 
         internal IModelService ModelService { get; }
+
+        internal IReadersService ReadersService { get; }
+
+        /// <summary>
+        /// Updates readers found by serial number or PC/SC name. The first use starts watching
+        /// PC/SC for readers.
+        /// </summary>
+        public IReaderUpdateService ReaderUpdateService
+        {
+            get
+            {
+                lock (_readerUpdateService)
+                {
+                    if (!_readersWatched)
+                    {
+                        ReadersService.Start();
+                        _readersWatched = true;
+                    }
+                }
+
+                return _readerUpdateService;
+            }
+        }
 
         /// <summary>
         /// A HID device arrived or left, while tracking runs.
@@ -75,6 +113,7 @@ namespace QuaroFen.Tortenix.Workbench.Core
         public void Dispose()
         {
             _hidTracking.Stop();
+            ReadersService.Stop();
         }
     }
 }

@@ -1,12 +1,17 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using QuaroFen.Tortenix.Workbench.Core;
 using QuaroFen.Tortenix.Workbench.Core.Pacs;
 using QuaroFen.Tortenix.Workbench.Core.Pacs.Formats;
+using QuaroFen.Tortenix.Workbench.Core.Readers.Update;
 
 // Uses the library's public surface only.
 //   pacs <H10301|H10302|C1000-35|C1000-48> <card number> [facility code]
 //   hid <seconds>
+//   update <reader serial number or name> <firmware|configuration|custom> <file> [--cancel-after <ms>]
+//   update <reader serial number or name> se <firmware file> <assemblies file>
 if (args.Length >= 3 && args[0] == "pacs")
 {
     ulong card = ulong.Parse(args[2]);
@@ -54,8 +59,54 @@ if (args.Length == 2 && args[0] == "hid")
     return 0;
 }
 
+if (args.Length >= 4 && args[0] == "update")
+{
+    using var core = new WorkbenchCore();
+    var files = args.Skip(3).TakeWhile(a => !a.StartsWith("--")).Select(File.OpenRead).ToArray();
+    var cancelAfter = Array.IndexOf(args, "--cancel-after") is var at and >= 0 ? int.Parse(args[at + 1]) : -1;
+    try
+    {
+        var updates = core.ReaderUpdateService;
+        IActionProgressController action = args[2] switch
+        {
+            "firmware" => updates.CreateUpdateFirmwareAction(args[1], files[0]),
+            "configuration" => updates.CreateUpdateConfigurationAction(args[1], files[0]),
+            "custom" => updates.CreateUpdateCustomConfigurationAction(args[1], files[0]),
+            "se" => updates.CreateUpdateSeProcessorAction(args[1], files[0], files[1]),
+            _ => throw new ArgumentException($"Unknown update {args[2]}")
+        };
+        var lastTotal = -1;
+        action.PhaseStarted += (_, phase) => Console.WriteLine($"phase {phase}");
+        action.TotalProgressChanged += (_, total) =>
+        {
+            if (total.PercentageCompletion != Interlocked.Exchange(ref lastTotal, total.PercentageCompletion))
+            {
+                Console.WriteLine($"total {total.Value} of {total.Total}");
+            }
+        };
+        action.Start();
+        if (cancelAfter >= 0)
+        {
+            Thread.Sleep(cancelAfter);
+            Console.WriteLine("cancelling");
+            action.Cancel();
+        }
+
+        action.Wait();
+        Console.WriteLine("update succeeded");
+        return 0;
+    }
+    catch (ReaderUpdateException e)
+    {
+        Console.WriteLine($"update failed: {e.Message}{(e.InnerException != null ? $" ({e.InnerException.Message})" : "")}");
+        return 1;
+    }
+}
+
 Console.Error.WriteLine("usage: pacs <H10301|H10302|C1000-35|C1000-48> <card number> [facility code]");
 Console.Error.WriteLine("       hid <seconds>");
+Console.Error.WriteLine("       update <reader serial number or name> <firmware|configuration|custom> <file> [--cancel-after <ms>]");
+Console.Error.WriteLine("       update <reader serial number or name> se <firmware file> <assemblies file>");
 return 2;
 
 static void Show<T>(IPacsSerializer<T, byte[]> serializer, T value, Func<T, string> describe)

@@ -77,9 +77,13 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             states[0].CurrentState = states[0].EventState & ~CommonReaderState.StateChanged;
             Assert.False(context.GetStatusChange(100, ref states));
 
-            var waiting = System.Threading.Tasks.Task.Run(() => context.GetStatusChange(10000, ref states));
-            System.Threading.Thread.Sleep(200);
-            context.Cancel();
+            var waiting = System.Threading.Tasks.Task.Factory.StartNew(() => context.GetStatusChange(10000, ref states), System.Threading.Tasks.TaskCreationOptions.LongRunning);
+            // A cancel reaches only a wait already under way, so it is repeated until the wait ends.
+            while (!System.Threading.SpinWait.SpinUntil(() => waiting.IsCompleted, 100))
+            {
+                context.Cancel();
+            }
+
             var cancelled = Assert.Throws<PcScException>(() => waiting.GetAwaiter().GetResult());
             Assert.Equal(PcScError.ScardECancelled, cancelled.PcScError);
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using QuaroFen.Tortenix.Workbench.Core.DiagnosticLogs;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.CommunicationProvider;
@@ -38,18 +39,28 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
                 Directory.Delete(OutFolder, true);
             }
 
-            File.WriteAllLines(readers, new[]
-            {
-                $"{Apollo5127}|HID Global|APOLLO|SN5127|OMNIKEY 5127 CK Mini|",
-                $"{Apollo5127ForSe}|HID Global|APOLLO|SN5127SE|OMNIKEY 5127 CK Mini|",
-                $"{Apollo5427}|HID Global|APOLLO|SN5427|OMNIKEY 5427 CK|",
-                $"{Aviator5022}|HID Global|AVIATOR|SN5022|OMNIKEY 5022|",
-                $"{Aviator3x21}|HID Global|AVIATOR|SN3021|OMNIKEY 3021|",
-                $"{FujitsuD323}|FUJITSU|AVIATOR|SND323|D323|",
-                $"{GenericSc}|HID Global|AVIATOR|SNGEN|Generic USB Smart Card Reader|",
-                $"{UnknownVendor}|ACME|AVIATOR|SNACME|ACME|",
-                $"{WithCard}|HID Global|AVIATOR|SN5422|OMNIKEY 5422|{CardAtr}",
-            });
+            WriteReaders();
+        }
+
+        private static readonly string[] Readers =
+        {
+            $"{Apollo5127}|HID Global|APOLLO|SN5127|OMNIKEY 5127 CK Mini|",
+            $"{Apollo5127ForSe}|HID Global|APOLLO|SN5127SE|OMNIKEY 5127 CK Mini|",
+            $"{Apollo5427}|HID Global|APOLLO|SN5427|OMNIKEY 5427 CK|",
+            $"{Aviator5022}|HID Global|AVIATOR|SN5022|OMNIKEY 5022|",
+            $"{Aviator3x21}|HID Global|AVIATOR|SN3021|OMNIKEY 3021|",
+            $"{FujitsuD323}|FUJITSU|AVIATOR|SND323|D323|",
+            $"{GenericSc}|HID Global|AVIATOR|SNGEN|Generic USB Smart Card Reader|",
+            $"{UnknownVendor}|ACME|AVIATOR|SNACME|ACME|",
+            $"{WithCard}|HID Global|AVIATOR|SN5422|OMNIKEY 5422|{CardAtr}",
+        };
+
+        /// <summary>
+        /// The stand-in sees readers arrive and leave when its file changes.
+        /// </summary>
+        public static void WriteReaders(params string[] more)
+        {
+            File.WriteAllLines(Environment.GetEnvironmentVariable("PCSC_STANDIN_READERS"), Readers.Concat(more));
         }
 
         public static SmartCardResourceManagerContextFactory ContextFactory() => new SmartCardResourceManagerContextFactory(new PcScApiFactory());
