@@ -5,6 +5,7 @@ using System.Threading;
 using QuaroFen.Tortenix.Workbench.Core;
 using QuaroFen.Tortenix.Workbench.Core.Pacs;
 using QuaroFen.Tortenix.Workbench.Core.Pacs.Formats;
+using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api;
 using QuaroFen.Tortenix.Workbench.Core.Readers.Update;
 
 // Uses the library's public surface only.
@@ -95,6 +96,11 @@ if (args.Length >= 4 && args[0] == "update")
         action.Wait();
         Console.WriteLine("update succeeded");
         return 0;
+    }
+    catch (Exception e) when (e is PcScException || e is DllNotFoundException)
+    {
+        Console.WriteLine($"PC/SC service unavailable: {e.Message}");
+        return 1;
     }
     catch (ReaderUpdateException e)
     {

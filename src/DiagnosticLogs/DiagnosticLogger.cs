@@ -1,11 +1,12 @@
 using NLog;
 using NLog.Config;
+using NLog.Targets;
 
 namespace QuaroFen.Tortenix.Workbench.Core.DiagnosticLogs
 {
     /// <summary>
-    /// Loggers are named after their class. Disabling one puts a final rule without targets in
-    /// front of the configuration, which swallows that logger's messages until it is removed.
+    /// Loggers are named after their class. Disabling one puts a final rule that writes to nowhere
+    /// in front of the configuration, which swallows that logger's messages until it is removed.
     /// </summary>
     internal class DiagnosticLogger : IDiagnosticLogger
     {
@@ -20,8 +21,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.DiagnosticLogs
                 var configuration = LogManager.Configuration ?? new LoggingConfiguration();
                 if (FindSilencingRule(configuration, typeof(T).FullName) == null)
                 {
-                    var rule = new LoggingRule(typeof(T).FullName) { Final = true, RuleName = SilencingRuleName(typeof(T).FullName) };
-                    rule.EnableLoggingForLevels(LogLevel.Trace, LogLevel.Fatal);
+                    var rule = new LoggingRule(typeof(T).FullName, LogLevel.Trace, LogLevel.Fatal, new NullTarget()) { Final = true, RuleName = SilencingRuleName(typeof(T).FullName) };
                     configuration.LoggingRules.Insert(0, rule);
                 }
 

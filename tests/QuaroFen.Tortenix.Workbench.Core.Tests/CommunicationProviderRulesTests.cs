@@ -84,6 +84,26 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             provider.Disconnect(StandIn.Apollo5127, CardAction.Leave);
         }
 
+        [Fact]
+        public void LoggerIsSilencedAndRestored()
+        {
+            var memory = new NLog.Targets.MemoryTarget { Layout = "${message}" };
+            var configuration = new NLog.Config.LoggingConfiguration();
+            configuration.AddRuleForAllLevels(memory);
+            NLog.LogManager.Configuration = configuration;
+            var logs = new DiagnosticLogger();
+            var logger = logs.GetLogger<CommunicationProvider>();
+
+            logs.DisableLogger<CommunicationProvider>();
+            logger.Info("silenced");
+            logs.GetLogger<DiagnosticLogger>().Info("other logger");
+            logs.EnableLogger<CommunicationProvider>();
+            logger.Info("restored");
+
+            Assert.Equal(new[] { "other logger", "restored" }, memory.Logs);
+            NLog.LogManager.Configuration = null;
+        }
+
         private sealed class CountingFactory : IFactory<ISmartCardResourceManagerContext>
         {
             public List<ISmartCardResourceManagerContext> Created { get; } = new List<ISmartCardResourceManagerContext>();
