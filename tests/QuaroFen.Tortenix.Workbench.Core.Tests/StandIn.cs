@@ -30,7 +30,11 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 
         public static readonly string OutFolder = Environment.GetEnvironmentVariable("PCSC_STANDIN_OUT");
 
-        static StandIn()
+        /// <summary>
+        /// Runs when the test assembly loads, before any test reaches PC/SC.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Initialize()
         {
             var readers = Environment.GetEnvironmentVariable("PCSC_STANDIN_READERS");
             Directory.CreateDirectory(Path.GetDirectoryName(readers));
