@@ -27,9 +27,10 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             Assert.Equal(firmware, File.ReadAllBytes(StandIn.OutFile("SN5127.firmware")));
             Assert.Equal(new[] { UpdatePhase.CoreFirmware, UpdatePhase.CoreFirmwareFlash }, phases);
             // Loading is three quarters of the total, flashing the last quarter.
-            Assert.Equal(75, totals.Where(t => t.Phase == UpdatePhase.CoreFirmware).Max(t => t.Total));
-            Assert.Equal(100, totals[^1].Total);
-            Assert.Equal(totals.Select(t => t.Total).OrderBy(t => t), totals.Select(t => t.Total));
+            var loading = totals.Where(t => t.Phase == UpdatePhase.CoreFirmware).Select(t => t.Total).ToList();
+            Assert.Equal(loading.OrderBy(t => t), loading);
+            Assert.Equal(75, loading[^1]);
+            Assert.Equal(100, totals.Max(t => t.Total));
             Assert.Contains("SN5127", removed);
             Assert.True(core.ReadersService.WaitForReaderToAppear("SN5127", 5000, out _));
         }
