@@ -30,5 +30,25 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api
         public uint EventState { get; set; }
 
         public byte[] Atr { get; set; } = Array.Empty<byte>();
+
+        /// <summary>
+        /// The ATR in a native buffer of <paramref name="size"/> bytes, cut to fit.
+        /// </summary>
+        public byte[] AtrBuffer(int size)
+        {
+            var buffer = new byte[size];
+            Array.Copy(Atr ?? Array.Empty<byte>(), buffer, AtrLength(size));
+            return buffer;
+        }
+
+        public int AtrLength(int size) => Math.Min(Atr?.Length ?? 0, size);
+
+        /// <summary>
+        /// The ATR a native buffer holds; the length the service reports is clamped to the buffer.
+        /// </summary>
+        public static byte[] AtrFrom(byte[] buffer, ulong length)
+        {
+            return buffer == null ? Array.Empty<byte>() : buffer[..(int)Math.Min(length, (ulong)buffer.Length)];
+        }
     }
 }

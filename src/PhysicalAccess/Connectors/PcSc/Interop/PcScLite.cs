@@ -40,41 +40,26 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Intero
 
 			public static explicit operator ReaderState(CommonReaderState state)
 			{
-				var atr = new byte[MaxAtrSize];
-				var atrLength = Math.Min(state.Atr?.Length ?? 0, MaxAtrSize);
-				if (atrLength > 0)
-				{
-					Array.Copy(state.Atr, atr, atrLength);
-				}
-
 				return new ReaderState
 				{
 					szReader = state.ReaderName,
 					pvUserData = state.UserData,
 					dwCurrentState = state.CurrentState,
 					dwEventState = state.EventState,
-					cbAtr = (nuint)atrLength,
-					rgbAtr = atr
+					cbAtr = (nuint)state.AtrLength(MaxAtrSize),
+					rgbAtr = state.AtrBuffer(MaxAtrSize)
 				};
 			}
 
 			public static explicit operator CommonReaderState(ReaderState state)
 			{
-				// The state values fit in 32 bits; cbAtr is clamped so it cannot overrun rgbAtr.
-				var atrLength = (int)Math.Min(state.cbAtr, (nuint)(state.rgbAtr?.Length ?? 0));
-				var atr = new byte[atrLength];
-				if (atrLength > 0)
-				{
-					Array.Copy(state.rgbAtr, atr, atrLength);
-				}
-
 				return new CommonReaderState
 				{
 					ReaderName = state.szReader,
 					UserData = state.pvUserData,
 					CurrentState = unchecked((uint)state.dwCurrentState),
 					EventState = unchecked((uint)state.dwEventState),
-					Atr = atr
+					Atr = CommonReaderState.AtrFrom(state.rgbAtr, state.cbAtr)
 				};
 			}
 		}

@@ -36,41 +36,26 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Intero
 
 			public static explicit operator ReaderState(CommonReaderState state)
 			{
-				var atr = new byte[MaxAtrSize];
-				var atrLength = Math.Min(state.Atr?.Length ?? 0, MaxAtrSize);
-				if (atrLength > 0)
-				{
-					Array.Copy(state.Atr, atr, atrLength);
-				}
-
 				return new ReaderState
 				{
 					szReader = state.ReaderName,
 					pvUserData = state.UserData,
 					dwCurrentState = state.CurrentState,
 					dwEventState = state.EventState,
-					cbAtr = (uint)atrLength,
-					rgbAtr = atr
+					cbAtr = (uint)state.AtrLength(MaxAtrSize),
+					rgbAtr = state.AtrBuffer(MaxAtrSize)
 				};
 			}
 
 			public static explicit operator CommonReaderState(ReaderState state)
 			{
-				// cbAtr is clamped so a bad value cannot overrun rgbAtr.
-				var atrLength = (int)Math.Min(state.cbAtr, (uint)(state.rgbAtr?.Length ?? 0));
-				var atr = new byte[atrLength];
-				if (atrLength > 0)
-				{
-					Array.Copy(state.rgbAtr, atr, atrLength);
-				}
-
 				return new CommonReaderState
 				{
 					ReaderName = state.szReader,
 					UserData = state.pvUserData,
 					CurrentState = state.dwCurrentState,
 					EventState = state.dwEventState,
-					Atr = atr
+					Atr = CommonReaderState.AtrFrom(state.rgbAtr, state.cbAtr)
 				};
 			}
 		}
