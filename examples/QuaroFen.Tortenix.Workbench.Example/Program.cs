@@ -22,23 +22,23 @@ if (args.Length >= 3 && args[0] == "pacs")
         switch (args[1])
         {
             case "H10301":
-                Show(new H10301Serializer(), ((byte)facility, (ushort)card), v => $"facility code {v.Item1}, card number {v.Item2}");
+                Show(new H10301Serializer(), checked(((byte)facility, (ushort)card)), v => $"facility code {v.Item1}, card number {v.Item2}");
                 break;
             case "H10302":
                 Show(new H10302Serializer(), card, v => $"card number {v}");
                 break;
             case "C1000-35":
-                Show(new Corporate1000_35BitsSerializer(), ((ushort)facility, (uint)card), v => $"facility code {v.Item1}, card number {v.Item2}");
+                Show(new Corporate1000_35BitsSerializer(), checked(((ushort)facility, (uint)card)), v => $"facility code {v.Item1}, card number {v.Item2}");
                 break;
             case "C1000-48":
-                Show(new Corporate1000_48BitsSerializer(), ((uint)facility, (uint)card), v => $"facility code {v.Item1}, card number {v.Item2}");
+                Show(new Corporate1000_48BitsSerializer(), checked(((uint)facility, (uint)card)), v => $"facility code {v.Item1}, card number {v.Item2}");
                 break;
             default:
                 Console.Error.WriteLine($"Unknown format {args[1]}");
                 return 2;
         }
     }
-    catch (Exception e) when (e is InvalidOperationException || e is PacsFormatException)
+    catch (Exception e) when (e is InvalidOperationException || e is PacsFormatException || e is OverflowException)
     {
         Console.Error.WriteLine($"{e.GetType().Name}: {e.Message}");
         return 1;

@@ -36,7 +36,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Stubs
 
         public override string DevicePath => _path;
 
-        public override int VendorID => 0x076B;
+        public override int VendorID => 0xF00D;
 
         public override int ProductID => 0x5127;
 

@@ -431,7 +431,7 @@ static DWORD sw(unsigned char *o, DWORD k, int w) {
 static int body(const unsigned char *c, DWORD n, const unsigned char **d, DWORD *lc) {
     *d = c + 5;
     *lc = 0;
-    if (n <= 5 || n == 7) return n >= 4; /* no data, maybe Le */
+    if (n <= 5 || (n == 7 && !c[4])) return n >= 4; /* no data, maybe Le (extended when byte 4 is 00) */
     if (c[4]) return (*lc = c[4]) + 5 <= n;
     if (n < 7) return 0;
     *d = c + 7;

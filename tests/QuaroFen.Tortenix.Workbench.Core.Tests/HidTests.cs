@@ -14,11 +14,11 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         [Fact]
         public void DeviceReadsAndWritesReports()
         {
-            var standIn = new StandInHidDevice("/dev/hidraw7", "HID Global", "OMNIKEY 5127 CK Mini", "SN42");
+            var standIn = new StandInHidDevice("/dev/hidraw7", "HID", "TORTENIX 5127 Mini", "SN42");
             var device = _factory.Create(standIn);
 
-            Assert.Equal("HID Global", device.GetManufacturer());
-            Assert.Equal("OMNIKEY 5127 CK Mini", device.GetProductName());
+            Assert.Equal("HID", device.GetManufacturer());
+            Assert.Equal("TORTENIX 5127 Mini", device.GetProductName());
             Assert.Equal("SN42", device.GetSerialNumber());
 
             Assert.True(device.SetFeature(new byte[] { 0x02, 0x11, 0x22, 0x33 }));
@@ -33,7 +33,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         [Fact]
         public void FailingDeviceGivesNullAndFalse()
         {
-            var device = _factory.Create(new StandInHidDevice("/dev/hidraw8", "HID Global", "OMNIKEY", "SN1") { Failing = true });
+            var device = _factory.Create(new StandInHidDevice("/dev/hidraw8", "HID", "TORTENIX", "SN1") { Failing = true });
             var buffer = new byte[] { 0x01, 0 };
 
             Assert.Null(device.GetManufacturer());
@@ -46,9 +46,9 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         [Fact]
         public void WrappersAreEqualBySerialNumber()
         {
-            var first = _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID Global", "OMNIKEY", "SN1"));
-            var samePhysical = _factory.Create(new StandInHidDevice("/dev/hidraw2", "HID Global", "OMNIKEY", "SN1"));
-            var other = _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID Global", "OMNIKEY", "SN2"));
+            var first = _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID", "TORTENIX", "SN1"));
+            var samePhysical = _factory.Create(new StandInHidDevice("/dev/hidraw2", "HID", "TORTENIX", "SN1"));
+            var other = _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID", "TORTENIX", "SN2"));
 
             Assert.Equal(first, samePhysical);
             Assert.NotEqual(first, other);
@@ -60,14 +60,14 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             var tracking = new LinuxHidTrackingStrategy(_factory);
             var events = new List<DeviceStateChangeEventArgs>();
             tracking.DeviceStateChanged += (_, e) => events.Add(e);
-            var a = _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID Global", "OMNIKEY", "SN1"));
-            var b = _factory.Create(new StandInHidDevice("/dev/hidraw2", "HID Global", "OMNIKEY", "SN2"));
+            var a = _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID", "TORTENIX", "SN1"));
+            var b = _factory.Create(new StandInHidDevice("/dev/hidraw2", "HID", "TORTENIX", "SN2"));
 
             tracking.Update(new[] { a });
             Assert.Equal(DeviceState.Connected, Assert.Single(events).State);
 
             events.Clear();
-            tracking.Update(new[] { _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID Global", "OMNIKEY", "SN1")) });
+            tracking.Update(new[] { _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID", "TORTENIX", "SN1")) });
             Assert.Empty(events);
 
             tracking.Update(new[] { b });

@@ -33,8 +33,8 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 
             var apollo = Assert.IsType<CommonApolloReaderModel>(Absent(StandIn.Apollo5127));
             Assert.Equal((ReaderType.OK5127Gen2Mini, ReaderPlatform.Apollo, "SN5127"), (apollo.Type, apollo.Platform, apollo.SerialNumber));
-            var genericApollo = Assert.IsType<GenericReaderModel>(Absent(StandIn.Apollo5427));
-            Assert.Equal((ReaderPlatform.Apollo, "SN5427"), (genericApollo.Platform, genericApollo.SerialNumber));
+            var genericApollo = Assert.IsType<GenericReaderModel>(Absent(StandIn.ApolloGeneric));
+            Assert.Equal((ReaderPlatform.Apollo, "SNAPOLLO"), (genericApollo.Platform, genericApollo.SerialNumber));
             Assert.Equal("SN5022", Assert.IsType<OK5022ReaderModel>(Absent(StandIn.Aviator5022)).SerialNumber);
             Assert.IsType<OK3021ReaderModel>(Absent(StandIn.Aviator3x21));
             Assert.IsType<D323SmartcardReaderModel>(Absent(StandIn.FujitsuD323));
@@ -42,7 +42,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             Assert.IsType<NotSupportedReaderModel>(Absent(StandIn.UnknownVendor));
 
             var withCard = Assert.IsType<GenericReaderModel>(core.ModelService.CreateReaderModelWhenCardPresent(StandIn.WithCard, core.CommunicationProvider));
-            Assert.Equal((ReaderPlatform.Aviator, "SN5422"), (withCard.Platform, withCard.SerialNumber));
+            Assert.Equal((ReaderPlatform.Aviator, "SNAVIATOR"), (withCard.Platform, withCard.SerialNumber));
 
             Assert.IsType<HfClCardModel>(core.ModelService.CreateCardModel(Convert.FromHexString(HfAtr), withCard));
             Assert.IsType<LfClCardModel>(core.ModelService.CreateCardModel(Convert.FromHexString(LfAtr), withCard));
@@ -77,18 +77,18 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             var generic = new FakeProvider(() => true);
 
             var model = Service(new IConcreteModelProvider[] { failing, declining, concrete }, new IGenericModelProvider[] { generic }, communication)
-                .CreateReaderModelWhenCardAbsent(StandIn.Apollo5427, communication);
+                .CreateReaderModelWhenCardAbsent(StandIn.ApolloGeneric, communication);
 
             Assert.Same(concrete.Model, model);
             Assert.Equal((1, 1, 1, 0), (failing.Asked, declining.Asked, concrete.Asked, generic.Asked));
-            Assert.Equal((VendorName.HID, ReaderPlatform.Apollo, "SN5427"), (concrete.Vendor, concrete.Platform, concrete.SerialNumber));
+            Assert.Equal((VendorName.HID, ReaderPlatform.Apollo, "SNAPOLLO"), (concrete.Vendor, concrete.Platform, concrete.SerialNumber));
 
             model = Service(new IConcreteModelProvider[] { declining }, new IGenericModelProvider[] { failing, generic }, communication)
-                .CreateReaderModelWhenCardAbsent(StandIn.Apollo5427, communication);
+                .CreateReaderModelWhenCardAbsent(StandIn.ApolloGeneric, communication);
             Assert.Same(generic.Model, model);
 
             Assert.IsType<NotSupportedReaderModel>(Service(new IConcreteModelProvider[] { declining }, new IGenericModelProvider[] { failing }, communication)
-                .CreateReaderModelWhenCardAbsent(StandIn.Apollo5427, communication));
+                .CreateReaderModelWhenCardAbsent(StandIn.ApolloGeneric, communication));
         }
 
         [Fact]
@@ -98,7 +98,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             var model = Service(new IConcreteModelProvider[] { new OK5022ReaderModelProvider() }, new IGenericModelProvider[] { new GenericAviatorReaderModelProvider() }, communication)
                 .CreateReaderModelWhenCardAbsent(StandIn.WithCard, communication);
 
-            Assert.Equal((ReaderPlatform.Aviator, "SN5422"), (Assert.IsType<GenericReaderModel>(model).Platform, model.SerialNumber));
+            Assert.Equal((ReaderPlatform.Aviator, "SNAVIATOR"), (Assert.IsType<GenericReaderModel>(model).Platform, model.SerialNumber));
             Assert.Contains(AccessMode.Shared, communication.Modes);
         }
 
@@ -107,7 +107,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         {
             using var core = new WorkbenchCore();
 
-            Assert.IsType<NotRecognizedQuaroFenReaderModel>(core.ModelService.CreateReaderModelWhenCardAbsent("HID Global Unplugged Reader 0", core.CommunicationProvider));
+            Assert.IsType<NotRecognizedQuaroFenReaderModel>(core.ModelService.CreateReaderModelWhenCardAbsent("HID Unplugged Reader 0", core.CommunicationProvider));
             Assert.IsType<NotRecognizedQuaroFenReaderModel>(core.ModelService.CreateReaderModelWhenCardPresent("Tortenix Unplugged Reader 0", core.CommunicationProvider));
             Assert.IsType<NotSupportedReaderModel>(core.ModelService.CreateReaderModelWhenCardAbsent("ACME Unplugged Reader 0", core.CommunicationProvider));
         }

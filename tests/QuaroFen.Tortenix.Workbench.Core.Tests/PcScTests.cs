@@ -18,11 +18,11 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 
             provider.Connect(StandIn.Apollo5127, AccessMode.Direct, ProtocolId.Undefined);
             Assert.Equal("SN5127\u0090\0", Encoding.Latin1.GetString(provider.Control(StandIn.Apollo5127, SmartCardConnectionHandle.EscapeControlCode, GetSerialNumber)));
-            Assert.Equal("HID Global", Encoding.ASCII.GetString(provider.GetAttrib(StandIn.Apollo5127, SmartCardAttributeId.VendorName)));
+            Assert.Equal("HID", Encoding.ASCII.GetString(provider.GetAttrib(StandIn.Apollo5127, SmartCardAttributeId.VendorName)));
             provider.Disconnect(StandIn.Apollo5127, CardAction.Leave);
 
             provider.Connect(StandIn.WithCard, AccessMode.Shared, ProtocolId.T0 | ProtocolId.T1);
-            Assert.Equal("SN5422\u0090\0", Encoding.Latin1.GetString(provider.Transmit(StandIn.WithCard, GetSerialNumber)));
+            Assert.Equal("SNAVIATOR\u0090\0", Encoding.Latin1.GetString(provider.Transmit(StandIn.WithCard, GetSerialNumber)));
             provider.Reconnect(StandIn.WithCard, AccessMode.Shared, ProtocolId.T1, CardAction.Reset);
             Assert.Equal(new byte[] { 0x6E, 0x00 }, provider.Transmit(StandIn.WithCard, new byte[] { 0x00, 0xA4, 0x04, 0x00 }));
             provider.Disconnect(StandIn.WithCard, CardAction.Leave);
@@ -48,13 +48,13 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         public void RestartedReaderLeavesAndComesBack()
         {
             using var context = StandIn.ContextFactory().Create();
-            var states = new List<CommonReaderState> { new CommonReaderState { ReaderName = StandIn.Apollo5427 } };
+            var states = new List<CommonReaderState> { new CommonReaderState { ReaderName = StandIn.ApolloGeneric } };
             Assert.True(context.GetStatusChange(0, ref states));
             Assert.NotEqual(0u, states[0].EventState & CommonReaderState.StateEmpty);
 
             var provider = StandIn.Provider();
-            provider.Connect(StandIn.Apollo5427, AccessMode.Direct, ProtocolId.Undefined);
-            Assert.Equal(new byte[] { 0x90, 0x00 }, provider.Control(StandIn.Apollo5427, SmartCardConnectionHandle.EscapeControlCode, new byte[] { 0xFF, 0x9A, 0x03, 0x06 }));
+            provider.Connect(StandIn.ApolloGeneric, AccessMode.Direct, ProtocolId.Undefined);
+            Assert.Equal(new byte[] { 0x90, 0x00 }, provider.Control(StandIn.ApolloGeneric, SmartCardConnectionHandle.EscapeControlCode, new byte[] { 0xFF, 0x9A, 0x03, 0x06 }));
 
             var seen = new List<uint>();
             while (seen.Count < 2)
@@ -65,7 +65,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             }
 
             Assert.Equal(new[] { CommonReaderState.StateUnknown, CommonReaderState.StateEmpty }, seen);
-            Assert.Contains(StandIn.Apollo5427, context.ListReaders());
+            Assert.Contains(StandIn.ApolloGeneric, context.ListReaders());
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 {
     public class ReadersServiceTests
     {
-        private const string Hotplug = "HID Global Hotplug Reader 0";
+        private const string Hotplug = "HID Hotplug Reader 0";
 
         [Fact]
         public void ReadersAndCardsComeAndGo()
@@ -41,15 +41,15 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 
             try
             {
-                StandIn.WriteReaders($"{Hotplug}|HID Global|AVIATOR|SNHOT|Hotplug|");
+                StandIn.WriteReaders($"{Hotplug}|HID|AVIATOR|SNHOT|Hotplug|");
                 Assert.True(service.WaitForReaderToAppear("SNHOT", 5000, out var hotplug));
                 Assert.Null(hotplug.SmartCard);
 
-                StandIn.WriteReaders($"{Hotplug}|HID Global|AVIATOR|SNHOT|Hotplug|{StandIn.CardAtr}");
+                StandIn.WriteReaders($"{Hotplug}|HID|AVIATOR|SNHOT|Hotplug|{StandIn.CardAtr}");
                 Assert.True(SpinWait.SpinUntil(() => Seen($"card {StandIn.CardAtr}"), 5000));
                 Assert.Equal(Convert.FromHexString(StandIn.CardAtr), hotplug.SmartCard.Atr);
 
-                StandIn.WriteReaders($"{Hotplug}|HID Global|AVIATOR|SNHOT|Hotplug|");
+                StandIn.WriteReaders($"{Hotplug}|HID|AVIATOR|SNHOT|Hotplug|");
                 Assert.True(SpinWait.SpinUntil(() => hotplug.SmartCard == null, 5000));
             }
             finally

@@ -31,12 +31,12 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 
             var (phases, totals) = UpdateTests.Run(core.ReaderUpdateService.CreateUpdateSeProcessorAction(Serial,
                 UpdateTests.Lines("00D6000004 01020304", "9000", "00D6000404 05060708", "9000"),
-                UpdateTests.Lines("0400 AABBCCDD", "0300 112233")));
+                UpdateTests.Lines("0400 AABBCCDD", "0200 EEFF")));
 
             Assert.Equal(new[] { UpdatePhase.SEProcessorFirmware, UpdatePhase.SEProcessorAssemblies }, phases);
             Assert.Equal(200, totals[^1].Total);
             Assert.Equal(Convert.FromHexString("00D600000401020304" + "00D600040405060708"), File.ReadAllBytes(StandIn.OutFile($"{Serial}.se-firmware")));
-            Assert.Equal(Convert.FromHexString("AABBCCDD112233"), File.ReadAllBytes(StandIn.OutFile($"{Serial}.assemblies")));
+            Assert.Equal(Convert.FromHexString("AABBCCDDEEFF"), File.ReadAllBytes(StandIn.OutFile($"{Serial}.assemblies")));
             Assert.NotNull(protocolsDuringUpdate);
             Assert.DoesNotContain("=01", protocolsDuringUpdate);
             AssertRestored(core);

@@ -17,15 +17,15 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
     /// </summary>
     internal static class StandIn
     {
-        public const string Apollo5127 = "HID Global OMNIKEY 5127 CK Mini 0";
-        public const string Apollo5127ForSe = "HID Global OMNIKEY 5127 CK Mini 1";
-        public const string Apollo5427 = "HID Global OMNIKEY 5427 CK 0";
-        public const string Aviator5022 = "HID Global OMNIKEY 5022 Smart Card Reader 0";
-        public const string Aviator3x21 = "HID Global OMNIKEY 3x21 Smart Card Reader 0";
+        public const string Apollo5127 = "QuaroFen TORTENIX 5127 Mini 0";
+        public const string Apollo5127ForSe = "QuaroFen TORTENIX 5127 Mini 1";
+        public const string ApolloGeneric = "QuaroFen TORTENIX Apollo Reader 0";
+        public const string Aviator5022 = "QuaroFen TORTENIX 5022 Reader 0";
+        public const string Aviator3x21 = "QuaroFen TORTENIX 3x21 Reader 0";
         public const string FujitsuD323 = "Fujitsu D323 Smartcard Reader 0";
-        public const string GenericSc = "HID Global Generic USB Smart Card Reader 0";
+        public const string GenericSc = "QuaroFen Generic USB Smart Card Reader 0";
         public const string UnknownVendor = "ACME Contact Reader 0";
-        public const string WithCard = "HID Global OMNIKEY 5422 Smartcard Reader 0";
+        public const string WithCard = "QuaroFen TORTENIX Aviator Reader 0";
         public const string CardAtr = "3B8F8001804F0CA000000306030001000000006A";
 
         public static readonly string OutFolder = Environment.GetEnvironmentVariable("PCSC_STANDIN_OUT");
@@ -48,15 +48,15 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 
         private static readonly string[] Readers =
         {
-            $"{Apollo5127}|HID Global|APOLLO|SN5127|OMNIKEY 5127 CK Mini|",
-            $"{Apollo5127ForSe}|HID Global|APOLLO|SN5127SE|OMNIKEY 5127 CK Mini|",
-            $"{Apollo5427}|HID Global|APOLLO|SN5427|OMNIKEY 5427 CK|",
-            $"{Aviator5022}|HID Global|AVIATOR|SN5022|OMNIKEY 5022|",
-            $"{Aviator3x21}|HID Global|AVIATOR|SN3021|OMNIKEY 3021|",
+            $"{Apollo5127}|HID|APOLLO|SN5127|TORTENIX 5127 Mini|",
+            $"{Apollo5127ForSe}|HID|APOLLO|SN5127SE|TORTENIX 5127 Mini|",
+            $"{ApolloGeneric}|HID|APOLLO|SNAPOLLO|TORTENIX Apollo Reader|",
+            $"{Aviator5022}|HID|AVIATOR|SN5022|TORTENIX 5022|",
+            $"{Aviator3x21}|HID|AVIATOR|SN3021|TORTENIX 3021|",
             $"{FujitsuD323}|FUJITSU|AVIATOR|SND323|D323|",
-            $"{GenericSc}|HID Global|AVIATOR|SNGEN|Generic USB Smart Card Reader|",
+            $"{GenericSc}|HID|AVIATOR|SNGEN|Generic USB Smart Card Reader|",
             $"{UnknownVendor}|ACME|AVIATOR|SNACME|ACME|",
-            $"{WithCard}|HID Global|AVIATOR|SN5422|OMNIKEY 5422|{CardAtr}",
+            $"{WithCard}|HID|AVIATOR|SNAVIATOR|TORTENIX Aviator Reader|{CardAtr}",
         };
 
         /// <summary>
