@@ -15,10 +15,10 @@ using QuaroFen.Tortenix.Workbench.Core.Readers.Update;
 //   update <reader serial number or name> se <firmware file> <assemblies file>
 if (args.Length >= 3 && args[0] == "pacs")
 {
-    ulong card = ulong.Parse(args[2]);
-    ulong facility = args.Length > 3 ? ulong.Parse(args[3]) : 0;
     try
     {
+        ulong card = ulong.Parse(args[2]);
+        ulong facility = args.Length > 3 ? ulong.Parse(args[3]) : 0;
         switch (args[1])
         {
             case "H10301":
