@@ -51,6 +51,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             var other = _factory.Create(new StandInHidDevice("/dev/hidraw1", "HID", "TORTENIX", "SN2"));
 
             Assert.Equal(first, samePhysical);
+            Assert.Equal(first.GetHashCode(), samePhysical.GetHashCode());
             Assert.NotEqual(first, other);
         }
 

@@ -37,6 +37,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             Assert.Equal((ReaderPlatform.Apollo, "SNAPOLLO"), (genericApollo.Platform, genericApollo.SerialNumber));
             Assert.Equal("SN5022", Assert.IsType<OK5022ReaderModel>(Absent(StandIn.Aviator5022)).SerialNumber);
             Assert.IsType<OK3021ReaderModel>(Absent(StandIn.Aviator3x21));
+            Assert.Equal(ReaderType.OK3121, Assert.IsType<OK3121ReaderModel>(Absent(StandIn.Aviator3121)).Type);
             Assert.IsType<D323SmartcardReaderModel>(Absent(StandIn.FujitsuD323));
             Assert.IsType<GenericSCReaderModel>(Absent(StandIn.GenericSc));
             Assert.IsType<NotSupportedReaderModel>(Absent(StandIn.UnknownVendor));

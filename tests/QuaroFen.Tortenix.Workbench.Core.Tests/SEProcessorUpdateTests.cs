@@ -43,7 +43,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         }
 
         [Fact]
-        public void WrongAssembliesLengthFailsAndTheReaderIsRestored()
+        public void CorruptFilesFailAndTheReaderIsRestored()
         {
             using var core = new WorkbenchCore();
             Prepare(core);
@@ -54,6 +54,16 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
 
             Assert.IsType<ReaderUpdateException>(failure.InnerException);
             Assert.Equal(Convert.FromHexString("AABBCCDD"), File.ReadAllBytes(StandIn.OutFile($"{Serial}.assemblies")));
+            AssertRestored(core);
+
+            // A firmware command without its expected response line fails before the assemblies.
+            Prepare(core);
+            failure = Assert.Throws<ReaderUpdateException>(() => UpdateTests.Run(core.ReaderUpdateService.CreateUpdateSeProcessorAction(Serial,
+                UpdateTests.Lines("00D6000004 01020304", "9000", "00D6000404 05060708"),
+                UpdateTests.Lines("0400 AABBCCDD"))));
+
+            Assert.Contains("Corrupted", failure.InnerException.Message);
+            Assert.Equal(Convert.FromHexString("00D600000401020304"), File.ReadAllBytes(StandIn.OutFile($"{Serial}.se-firmware")));
             AssertRestored(core);
         }
 

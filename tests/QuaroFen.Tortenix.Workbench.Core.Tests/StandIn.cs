@@ -22,6 +22,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         public const string ApolloGeneric = "QuaroFen TORTENIX Apollo Reader 0";
         public const string Aviator5022 = "QuaroFen TORTENIX 5022 Reader 0";
         public const string Aviator3x21 = "QuaroFen TORTENIX 3x21 Reader 0";
+        public const string Aviator3121 = "QuaroFen TORTENIX 3x21 Reader 1";
         public const string FujitsuD323 = "Fujitsu D323 Smartcard Reader 0";
         public const string GenericSc = "QuaroFen Generic USB Smart Card Reader 0";
         public const string UnknownVendor = "ACME Contact Reader 0";
@@ -53,6 +54,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             $"{ApolloGeneric}|HID|APOLLO|SNAPOLLO|TORTENIX Apollo Reader|",
             $"{Aviator5022}|HID|AVIATOR|SN5022|TORTENIX 5022|",
             $"{Aviator3x21}|HID|AVIATOR|SN3021|TORTENIX 3021|",
+            $"{Aviator3121}|HID|AVIATOR|SN3121|TORTENIX 3121|",
             $"{FujitsuD323}|FUJITSU|AVIATOR|SND323|D323|",
             $"{GenericSc}|HID|AVIATOR|SNGEN|Generic USB Smart Card Reader|",
             $"{UnknownVendor}|ACME|AVIATOR|SNACME|ACME|",

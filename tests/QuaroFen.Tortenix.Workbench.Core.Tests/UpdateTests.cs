@@ -67,6 +67,23 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             var failure = Assert.Throws<ReaderUpdateException>(() => Run(core.ReaderUpdateService.CreateUpdateCustomConfigurationAction("SN5127", Lines("FF9A0201 01 41", "9000"))));
             Assert.Contains("failed at 0 %", failure.Message);
             Assert.Contains("6A88", failure.Message);
+
+            // A command line without its expected response line fails the update.
+            failure = Assert.Throws<ReaderUpdateException>(() => Run(core.ReaderUpdateService.CreateUpdateCustomConfigurationAction("SN5127", Lines("FF9A0218 01 00", "9000", "FF9A0211 01 00"))));
+            Assert.Contains("Corrupted", failure.Message);
+        }
+
+        [Fact]
+        public void CancelledCustomConfigurationFails()
+        {
+            using var core = new WorkbenchCore();
+            IActionProgressController action = null;
+            var source = new CancellingStream(Encoding.ASCII.GetBytes("FF9A021801 00\n9000\nFF9A021101 00\n9000\n"), () => action.Cancel());
+            action = core.ReaderUpdateService.CreateUpdateCustomConfigurationAction("SN5127", source);
+
+            var failure = Assert.Throws<ReaderUpdateException>(() => action.Start().Wait());
+
+            Assert.IsAssignableFrom<OperationCanceledException>(failure.InnerException);
         }
 
         [Fact]

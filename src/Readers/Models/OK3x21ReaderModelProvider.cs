@@ -48,10 +48,10 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
                 return new OK3021ReaderModel(readerApi, capabilitiesFactory, serialNumber);
             }
 
-            // A 3121 product is given the same model class as a 3021.
+            // A 3121 product has its own model class.
             if (productName.Contains(OK3121, StringComparison.OrdinalIgnoreCase))
             {
-                return new OK3021ReaderModel(readerApi, capabilitiesFactory, serialNumber);
+                return new OK3121ReaderModel(readerApi, capabilitiesFactory, serialNumber);
             }
 
             // Product names that match neither number end up here, including the empty string left

@@ -16,6 +16,8 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
         GenericSmartCard,
         [Description("3021 reader")]
         OK3021,
+        [Description("3121 reader")]
+        OK3121,
         [Description("5022 reader")]
         OK5022,
         [Description("5127 Gen2 reader")]

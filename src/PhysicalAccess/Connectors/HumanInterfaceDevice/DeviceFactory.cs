@@ -155,7 +155,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.HumanInterf
 
             /// <summary>
             /// Non-wrapper objects are equal only by reference. Wrappers are compared by serial
-            /// number.
+            /// number, or by DevicePath where it cannot be read.
             /// </summary>
             public override bool Equals(object? obj)
             {
@@ -168,13 +168,12 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.HumanInterf
             }
 
             /// <summary>
-            /// Equal wrappers must hash equally, but equality uses the serial number while the hash
-            /// uses DevicePath. Two wrappers that are equal on the serial number can therefore land
-            /// in different hash buckets.
+            /// Equal wrappers must hash equally, so the hash uses the same key as equality: the
+            /// serial number, or DevicePath when the serial number cannot be read.
             /// </summary>
             public override int GetHashCode()
             {
-                return _device.DevicePath.GetHashCode();
+                return (GetSerialNumber() ?? DevicePath).GetHashCode();
             }
 
             public bool Equals(HidSharpDeviceWrapper other)
@@ -184,7 +183,8 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.HumanInterf
                 // and may serve for device identity resolution as long as a device ist just plugged in
                 // this is not 100% reliable across the complete connecter lifetime since the DevicePath of a added device can be the same as of a removed device
                 // so comparing the serial number is actually more reliable for the discrimination of the devices 
-                return other != null && string.Equals(GetSerialNumber(), other.GetSerialNumber());
+                // a device whose serial number cannot be read is told apart by its DevicePath
+                return other != null && string.Equals(GetSerialNumber() ?? DevicePath, other.GetSerialNumber() ?? other.DevicePath);
             }
         }
 

@@ -5,7 +5,7 @@ using QuaroFen.Tortenix.Workbench.Core.Readers.ReaderAPIs;
 namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models.Aviator
 {
     /// <summary>
-    /// The Aviator platform's 3021 (or 3121) reader.
+    /// The Aviator platform's 3021 reader.
     /// </summary>
     internal class OK3021ReaderModel : BaseReaderModel
     {

@@ -26,8 +26,8 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Commun
 
         /// <summary>
         /// Lazily creates the context and replaces it once it is invalid or closed. Replacing it
-        /// goes through RenewContext, which also drops every stored connection, so all readers must
-        /// connect again.
+        /// goes through RenewContext, which also releases every stored connection, so all readers
+        /// must connect again.
         /// </summary>
         private ISmartCardResourceManagerContext ConnectionProviderHandle
         {
@@ -86,8 +86,10 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Commun
                     catch (PcScException ex)
                     {
                         _logger.Warn($"Reconnect failed: reader={pcscReaderName}, reason={ex.Message}");
-                        // If reconnecting fails, a new handle is acquired instead. Only this
-                        // second failure reaches the outer catch and is rethrown.
+                        // If reconnecting fails, the old handle is released and a new one is
+                        // acquired instead. Only this second failure reaches the outer catch and
+                        // is rethrown.
+                        connection.Dispose();
                         connection = ConnectionProviderHandle.AcquireConnectionHandle(pcscReaderName, mode, protocol);
                     }
                 }
@@ -283,8 +285,15 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Commun
 
         public void RenewContext()
         {
-            // Existing connections are forgotten without being disposed or disconnected.
+            // Existing connections are disconnected with their card actions, and the old context
+            // is released, before the new one is established.
+            foreach (var connection in _connections.Values)
+            {
+                connection?.Dispose();
+            }
+
             _connections.Clear();
+            _connectionProviderHandle?.Dispose();
             _connectionProviderHandle = _resourceManagerFactory.Create();
         }
 

@@ -13,7 +13,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Intero
 		/// The framework is loaded from this fixed system path, so every entry point below binds to
 		/// the macOS smart-card service and not to a separately installed PC/SC library.
 		/// </summary>
-		private const string OsXPcScLibrary = "@/System/Library/Frameworks/PCSC.framework/Versions/Current/PCSC";
+		private const string OsXPcScLibrary = "/System/Library/Frameworks/PCSC.framework/Versions/Current/PCSC";
 		/// <summary>
 		/// String arguments are marshalled as single-byte ANSI strings. This must agree with
 		/// TextEncoding, which callers use to decode reader names from the raw byte buffers.

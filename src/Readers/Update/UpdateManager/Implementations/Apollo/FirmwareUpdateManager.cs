@@ -124,10 +124,19 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
             {
                 timer.Elapsed += (sender, eventArgs) =>
                 {
-                    // Elapsed time is capped at the estimate, so the bar stalls at 100 % rather
-                    // than overflowing if flashing takes longer than expected.
-                    flashingProgress.Value = Math.Min((long)(eventArgs.SignalTime - startTime).TotalMilliseconds, EstimatedFlashingTime);
-                    progress.Report(flashingProgress);
+                    lock (flashingProgress)
+                    {
+                        // A tick that was already running when the timer stopped reports nothing.
+                        if (!timer.Enabled)
+                        {
+                            return;
+                        }
+
+                        // Elapsed time is capped at the estimate, so the bar stalls at 100 % rather
+                        // than overflowing if flashing takes longer than expected.
+                        flashingProgress.Value = Math.Min((long)(eventArgs.SignalTime - startTime).TotalMilliseconds, EstimatedFlashingTime);
+                        progress.Report(flashingProgress);
+                    }
                 };
                 timer.Start();
 
@@ -138,13 +147,17 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
                 {
                     throw new ReaderUpdateException("The device has not been flashed");
                 }
-                // Stopped before the final report, so a late tick cannot follow the forced 100 %
-                // value. If the wait throws, the timer is stopped only by disposal.
-                timer.Stop();
+                // Stopped under the ticks' lock before the final report, so a late tick cannot
+                // follow the forced 100 % value. If the wait throws, the timer is stopped only by
+                // disposal.
+                lock (flashingProgress)
+                {
+                    timer.Stop();
 
-                // Flashing progress shall be completed right after the flashing
-                flashingProgress.Value = EstimatedFlashingTime;
-                progress.Report(flashingProgress);
+                    // Flashing progress shall be completed right after the flashing
+                    flashingProgress.Value = EstimatedFlashingTime;
+                    progress.Report(flashingProgress);
+                }
             }
         }
     }

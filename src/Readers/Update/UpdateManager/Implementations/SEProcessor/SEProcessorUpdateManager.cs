@@ -314,9 +314,9 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
                     CloseCommunicationChannel(seProcessor);
                 }
 
-                // Wait with the token throws OperationCanceledException when the timeout fires, so
-                // that exception can reach the caller from here.
-                seProcessorSlotDissapearTask.Wait(tokenSource.Token);
+                // The task is cancelled when the timeout fires; WaitAny does not throw for that, so
+                // the timeout is reported below.
+                Task.WaitAny(seProcessorSlotDissapearTask);
 
                 if (tokenSource.IsCancellationRequested)
                 {
@@ -377,7 +377,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
                     // Corrupted file
                     if (commandResponse == null)
                     {
-                        return;
+                        throw new ReaderUpdateException("Corrupted SE Processor firmware file: the last command has no expected response.");
                     }
 
                     IRequest command = seProcessor.ReaderApi.RequestsFactory.CreateCustomRequest(commandString.HexStringToByteArray(),

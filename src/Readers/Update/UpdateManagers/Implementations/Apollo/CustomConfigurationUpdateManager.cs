@@ -82,10 +82,10 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManagers.Impleme
 
             using (var sourceReader = new StreamReader(source))
             {
-                // On cancellation the loop exits quietly, and the settings are still applied
-                // afterwards.
-                while (!cancellationToken.IsCancellationRequested)
+                // A cancellation throws between commands, so the settings are not applied.
+                while (true)
                 {
+                    cancellationToken.ThrowIfCancellationRequested();
                     // Lines alternate: a hex command line followed by a hex expected-response
                     // line. Both are read before either is checked.
                     string commandBody = sourceReader.ReadLine();
@@ -93,11 +93,11 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManagers.Impleme
                     // End of file
                     if (commandBody == null)
                         break;
-                    // A command line with no response line after it ends the replay early without
-                    // sending it and without raising an error.
+                    // A command line with no response line after it fails the update without
+                    // sending it.
                     if (responseBody == null)
                     {
-                        return;
+                        throw new ReaderUpdateException("Corrupted custom configuration file: the last command has no expected response.");
                     }
                     var request = baseReaderModel.ReaderApi.RequestsFactory.CreateCustomRequest(commandBody.HexStringToByteArray(), responseBody.HexStringToByteArray());
                     baseReaderModel.ReaderApi.SendRequest(request);
