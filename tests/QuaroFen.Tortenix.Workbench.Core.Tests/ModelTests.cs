@@ -55,7 +55,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
         public void CardModelIsChosenByAtr()
         {
             var service = Service(Array.Empty<IConcreteModelProvider>(), Array.Empty<IGenericModelProvider>(), StandIn.Provider());
-            var reader = new NotSupportedReaderModel(new ReaderApisFactory(new MessageBuilder(), new DiagnosticLogger()).CreateAviatoReaderApi("reader", StandIn.Provider()));
+            var reader = new NotSupportedReaderModel(new ReaderApisFactory(new MessageBuilder(), new DiagnosticLogger()).CreateAviatorReaderApi("reader", StandIn.Provider()));
 
             // A contactless ATR that is no storage card, say an ISO 14443-4 card, is high frequency.
             Assert.IsType<HfClCardModel>(service.CreateCardModel(Convert.FromHexString("3B8880010000000000000000"), reader));
@@ -170,7 +170,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Tests
             public BaseReaderModel GetModel(string readerName, string serialNumber, ICommunicationProvider communicationProvider, IReaderApisFactory readerApiFactory, IReaderCapabilitiesFactory capabilitiesFactory)
             {
                 SerialNumber = serialNumber;
-                return Model = new GenericReaderModel(readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider), capabilitiesFactory, Platform, serialNumber);
+                return Model = new GenericReaderModel(readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider), capabilitiesFactory, Platform, serialNumber);
             }
         }
 

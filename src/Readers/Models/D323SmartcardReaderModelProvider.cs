@@ -35,7 +35,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
 
             // The D323 is driven through the Aviator reader API even though its vendor is Fujitsu;
             // the serial number is passed through unchanged and may be empty.
-            return new D323SmartcardReaderModel(readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider), capabilitiesFactory, serialNumber);
+            return new D323SmartcardReaderModel(readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider), capabilitiesFactory, serialNumber);
         }
 
         /// <summary>

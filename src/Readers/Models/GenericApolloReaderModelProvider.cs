@@ -27,7 +27,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
 
             // An Apollo reader still gets the Aviator reader API here; only the platform tag
             // passed to the generic model marks it as Apollo.
-            return new GenericReaderModel(readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider),
+            return new GenericReaderModel(readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider),
                 capabilitiesFactory, ReaderPlatform.Apollo, serialNumber);
         }
 

@@ -27,7 +27,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
 
             // The generic model gets the Aviator platform tag and the serial number, which may be
             // empty if reading it failed.
-            return new GenericReaderModel(readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider),
+            return new GenericReaderModel(readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider),
                 capabilitiesFactory, ReaderPlatform.Aviator, serialNumber);
         }
 

@@ -34,7 +34,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
             ValidateArguments(readerName, communicationProvider, readerApiFactory, capabilitiesFactory);
             // Builds the dedicated model on the Aviator reader API and carries the serial number
             // through as given.
-            return new GenericSCReaderModel(readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider), capabilitiesFactory, serialNumber);
+            return new GenericSCReaderModel(readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider), capabilitiesFactory, serialNumber);
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
             ValidateArguments(readerName, communicationProvider, readerApiFactory, capabilitiesFactory);
 
             // The Aviator reader API is used for this platform too; only the platform tag differs.
-            return new GenericReaderModel(readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider),
+            return new GenericReaderModel(readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider),
                 capabilitiesFactory, ReaderPlatform.XChip, serialNumber);
         }
 

@@ -114,10 +114,10 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
                 // name can pick between the fallback models.
                 if (new NotRecognizedQuaroFenReaderModelProvider().IsApplicable(VendorName.Unknown, ReaderPlatform.Unknown, readerName, communicationProvider))
                 {
-                    return new NotRecognizedQuaroFenReaderModel(_readerApisFactory.CreateAviatoReaderApi(readerName, communicationProvider));
+                    return new NotRecognizedQuaroFenReaderModel(_readerApisFactory.CreateAviatorReaderApi(readerName, communicationProvider));
                 }
 
-                return new NotSupportedReaderModel(_readerApisFactory.CreateAviatoReaderApi(readerName, communicationProvider));
+                return new NotSupportedReaderModel(_readerApisFactory.CreateAviatorReaderApi(readerName, communicationProvider));
             }
             finally
             {
@@ -180,7 +180,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
             }
 
             // Returned when no provider accepts the reader, or every one that tried threw.
-            return new NotSupportedReaderModel(_readerApisFactory.CreateAviatoReaderApi(readerName, communicationProvider));
+            return new NotSupportedReaderModel(_readerApisFactory.CreateAviatorReaderApi(readerName, communicationProvider));
         }
 
         /// <summary>
@@ -203,10 +203,10 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
 
                 if (new NotRecognizedQuaroFenReaderModelProvider().IsApplicable(VendorName.Unknown, ReaderPlatform.Unknown, readerName, communicationProvider))
                 {
-                    return new NotRecognizedQuaroFenReaderModel(_readerApisFactory.CreateAviatoReaderApi(readerName, communicationProvider));
+                    return new NotRecognizedQuaroFenReaderModel(_readerApisFactory.CreateAviatorReaderApi(readerName, communicationProvider));
                 }
 
-                return new NotSupportedReaderModel(_readerApisFactory.CreateAviatoReaderApi(readerName, communicationProvider));
+                return new NotSupportedReaderModel(_readerApisFactory.CreateAviatorReaderApi(readerName, communicationProvider));
             }
             finally
             {
@@ -231,7 +231,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
         {
             try
             {
-                var readerApi = _readerApisFactory.CreateAviatoReaderApi(readerName, communicationProvider);
+                var readerApi = _readerApisFactory.CreateAviatorReaderApi(readerName, communicationProvider);
                 // Both numeric arguments are zero for this diagnostic query, as in every call in
                 // these files.
                 return RetrieveReaderPlatform(_capabilitiesFactory.CreateCommonDiagnosticReaderCapabilities(readerApi, 0, 0).GetProductPlatform());
@@ -327,7 +327,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
             {
                 var readerApi = readerPlatform == ReaderPlatform.Apollo 
                     ? _readerApisFactory.CreateApolloReaderApi(readerName, communicationProvider) 
-                    : _readerApisFactory.CreateAviatoReaderApi(readerName, communicationProvider);
+                    : _readerApisFactory.CreateAviatorReaderApi(readerName, communicationProvider);
                 return _capabilitiesFactory.CreateCommonDiagnosticReaderCapabilities(readerApi, 0, 0).GetSerialNumber();
             }
             catch (Exception e)

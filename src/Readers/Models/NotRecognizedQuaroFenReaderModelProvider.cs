@@ -25,7 +25,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
             ValidateArguments(readerName, communicationProvider, readerApiFactory, capabilitiesFactory);
 
             // This model gets neither the capabilities factory nor the serial number.
-            return new NotRecognizedQuaroFenReaderModel(readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider));
+            return new NotRecognizedQuaroFenReaderModel(readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider));
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
             // name.
             ValidateArguments(readerName, communicationProvider, readerApiFactory, capabilitiesFactory);
                       
-            IReaderApi readerApi = readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider);
+            IReaderApi readerApi = readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider);
             ICommonDiagnosticReaderCapabilities diagnosticCapabilities = capabilitiesFactory.CreateCommonDiagnosticReaderCapabilities(readerApi, 0, 0);
 
             // Returns an empty string rather than throwing when the product name cannot be read,

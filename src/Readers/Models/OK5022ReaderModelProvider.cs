@@ -33,7 +33,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
 
             // Built on the Aviator reader API; the serial number is passed through and may be
             // empty.
-            return new OK5022ReaderModel(readerApiFactory.CreateAviatoReaderApi(readerName, communicationProvider), capabilitiesFactory, serialNumber);
+            return new OK5022ReaderModel(readerApiFactory.CreateAviatorReaderApi(readerName, communicationProvider), capabilitiesFactory, serialNumber);
         }
 
         /// <summary>

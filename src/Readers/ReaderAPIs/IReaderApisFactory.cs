@@ -7,7 +7,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.ReaderAPIs
         /// <summary>
         /// Each method yields an API bound to one reader name and communication provider.
         /// </summary>
-        IReaderApi CreateAviatoReaderApi(string readerName, ICommunicationProvider communicationProvider);
+        IReaderApi CreateAviatorReaderApi(string readerName, ICommunicationProvider communicationProvider);
 
         IReaderApi CreateApolloReaderApi(string readerName, ICommunicationProvider communicationProvider);
     }

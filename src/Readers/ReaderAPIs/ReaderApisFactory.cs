@@ -15,7 +15,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.ReaderAPIs
             _diagnosticLogger = diagnosticLogger;
         }
 
-        public IReaderApi CreateAviatoReaderApi(string readerName, ICommunicationProvider communicationProvider)
+        public IReaderApi CreateAviatorReaderApi(string readerName, ICommunicationProvider communicationProvider)
         {
             return new AviatorReaderApi(readerName, _messageBuilder, communicationProvider, _diagnosticLogger);
         }
