@@ -9,6 +9,6 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager
         /// <summary>
         /// Same shape as the configuration upgrade, for a custom configuration stream.
         /// </summary>
-        void UpdateCustomConfiguration(IReaderModel readerModel, Stream source, CancellationToken cancellationToke, IActionProgress progressReporter);
+        void UpdateCustomConfiguration(IReaderModel readerModel, Stream source, CancellationToken cancellationToken, IActionProgress progressReporter);
     }
 }

@@ -8,7 +8,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api
     /// </summary>
     internal interface IPcScConnectionApi
     {
-        PcScError Reconnect(SafeHandle cardHandle, uint accessMode, uint prefferedProtocol, uint cardAction, out uint activeProtocol);
+        PcScError Reconnect(SafeHandle cardHandle, uint accessMode, uint preferredProtocol, uint cardAction, out uint activeProtocol);
 
         PcScError Disconnect(IntPtr cardHandle, uint cardAction);
 

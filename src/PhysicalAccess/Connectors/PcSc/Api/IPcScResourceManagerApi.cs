@@ -26,6 +26,6 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api
 
         PcScError GetStatusChange(SafeHandle contextHandle, uint timeout, ref List<CommonReaderState> readerStates);
 
-        PcScError Connect(SafeHandle contextHandle, string readerName, uint accessMode, uint prefferedProtocol, out IntPtr cardHandle, out uint activeProtocol);
+        PcScError Connect(SafeHandle contextHandle, string readerName, uint accessMode, uint preferredProtocol, out IntPtr cardHandle, out uint activeProtocol);
     }
 }

@@ -274,13 +274,13 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Intero
 		#region Connect/Disconnect
 
 		public PcScError Connect(SafeHandle contextHandle, string readerName,
-			uint accessMode, uint prefferedProtocol, out IntPtr cardHandle, out uint activeProtocol)
+			uint accessMode, uint preferredProtocol, out IntPtr cardHandle, out uint activeProtocol)
 		{
 			var retVal = ToError(SCardConnect_Lite(
 				contextHandle,
 				readerName,
 				accessMode,
-				prefferedProtocol,
+				preferredProtocol,
 				out cardHandle,
 				out var protocol
 			));
@@ -289,13 +289,13 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Intero
 			return retVal;
 		}
 
-		public PcScError Reconnect(SafeHandle cardHandle, uint accessMode, uint prefferedProtocol, uint cardAction,
+		public PcScError Reconnect(SafeHandle cardHandle, uint accessMode, uint preferredProtocol, uint cardAction,
 			out uint activeProtocol)
 		{
 			var retVal = ToError(SCardReconnect_Lite(
 				cardHandle,
 				accessMode,
-				prefferedProtocol,
+				preferredProtocol,
 				cardAction,
 				out var protocol
 			));

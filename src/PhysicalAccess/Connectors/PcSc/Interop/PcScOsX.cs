@@ -234,25 +234,25 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Intero
 		#region Connect/Disconnect
 
 		public PcScError Connect(SafeHandle contextHandle, string readerName,
-			uint accessMode, uint prefferedProtocol, out IntPtr cardHandle, out uint activeProtocol)
+			uint accessMode, uint preferredProtocol, out IntPtr cardHandle, out uint activeProtocol)
 		{
 			return (PcScError)SCardConnect_OsX(
 				contextHandle,
 				readerName,
 				accessMode,
-				prefferedProtocol,
+				preferredProtocol,
 				out cardHandle,
 				out activeProtocol
 			);
 		}
 
-		public PcScError Reconnect(SafeHandle cardHandle, uint accessMode, uint prefferedProtocol, uint cardAction,
+		public PcScError Reconnect(SafeHandle cardHandle, uint accessMode, uint preferredProtocol, uint cardAction,
 			out uint activeProtocol)
 		{
 			return (PcScError)SCardReconnect_OsX(
 				cardHandle,
 				accessMode,
-				prefferedProtocol,
+				preferredProtocol,
 				cardAction,
 				out activeProtocol
 			);

@@ -256,25 +256,25 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Intero
 		#region Connect/Disconnect
 
 		public PcScError Connect(SafeHandle contextHandle, string readerName,
-			uint accessMode, uint prefferedProtocol, out IntPtr cardHandle, out uint activeProtocol)
+			uint accessMode, uint preferredProtocol, out IntPtr cardHandle, out uint activeProtocol)
 		{
 			return (PcScError)SCardConnect_Win(
 				contextHandle,
 				readerName,
 				accessMode,
-				prefferedProtocol,
+				preferredProtocol,
 				out cardHandle,
 				out activeProtocol
 			);
 		}
 
-		public PcScError Reconnect(SafeHandle cardHandle, uint accessMode, uint prefferedProtocol, uint cardAction,
+		public PcScError Reconnect(SafeHandle cardHandle, uint accessMode, uint preferredProtocol, uint cardAction,
 			out uint activeProtocol)
 		{
 			return (PcScError)SCardReconnect_Win(
 				cardHandle,
 				accessMode,
-				prefferedProtocol,
+				preferredProtocol,
 				cardAction,
 				out activeProtocol
 			);

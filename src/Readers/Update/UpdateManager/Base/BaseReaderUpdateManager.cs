@@ -20,12 +20,12 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Base
         protected IReadersService ReadersService;
         protected IDiagnosticLogger DiagnosticLogger;
 
-        protected BaseReaderUpdateManager(IReadersService readersService, IDiagnosticLogger diagnosticDiagnosticLogger)
+        protected BaseReaderUpdateManager(IReadersService readersService, IDiagnosticLogger diagnosticLogger)
         {
             ThrowIf.ArgumentIsNull(readersService, nameof(readersService));
-            ThrowIf.ArgumentIsNull(diagnosticDiagnosticLogger, nameof(diagnosticDiagnosticLogger));
+            ThrowIf.ArgumentIsNull(diagnosticLogger, nameof(diagnosticLogger));
             ReadersService = readersService;
-            DiagnosticLogger = diagnosticDiagnosticLogger;
+            DiagnosticLogger = diagnosticLogger;
         }
 
         public bool IsReaderModelSupported(IReaderModel readerModel) => readerModel is TReaderModel;

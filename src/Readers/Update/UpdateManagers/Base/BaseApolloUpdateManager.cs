@@ -25,8 +25,8 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManagers.Base
         #region  Constructors
 
         protected BaseApolloUpdateManager(IReadersService readersService,
-            DiagnosticLogs.IDiagnosticLogger diagnosticDiagnosticLogger) : base(readersService,
-            diagnosticDiagnosticLogger)
+            DiagnosticLogs.IDiagnosticLogger diagnosticLogger) : base(readersService,
+            diagnosticLogger)
         {
         }
 

@@ -90,9 +90,9 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
 
         private void StoreCurrentConfiguration(BaseReaderModel baseReaderModel)
         {
-            IRequest statusWordRequest = baseReaderModel.ReaderApi.RequestsFactory.CreateApplySettingsWithoutResetRequest();
-            baseReaderModel.ReaderApi.SendRequest(statusWordRequest);
-            ValidateResponseStatusWord(statusWordRequest.CheckAndDecodeResponse(), $"Failed to store current configuration before update.");
+            IRequest applySettingsRequest = baseReaderModel.ReaderApi.RequestsFactory.CreateApplySettingsWithoutResetRequest();
+            baseReaderModel.ReaderApi.SendRequest(applySettingsRequest);
+            ValidateResponseStatusWord(applySettingsRequest.CheckAndDecodeResponse(), $"Failed to store current configuration before update.");
         }
 
         private (Progress<PercentageProgress<long>> coreProgress, Progress<PercentageProgress<long>> flashMemoryProgress) PrepareProgressCallbacks(IActionProgress progressReporter)

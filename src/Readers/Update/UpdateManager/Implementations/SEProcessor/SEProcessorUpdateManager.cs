@@ -56,7 +56,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
             _logger = DiagnosticLogger.GetLogger<SEProcessorUpdateManager>();
         }
 
-        public void UpdateSEProcessor(IReaderModel readerModel, ProtocolsState protocolsState, Stream firmwareSource, Stream assembliesSource, CancellationToken e, IActionProgress progressReporter)
+        public void UpdateSEProcessor(IReaderModel readerModel, ProtocolsState protocolsState, Stream firmwareSource, Stream assembliesSource, CancellationToken cancellationToken, IActionProgress progressReporter)
         {
             ThrowIf.ArgumentIsNull(protocolsState, nameof(protocolsState));
 
@@ -301,7 +301,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
             {
                 // The disappearance watcher is subscribed before the slot is disabled and the
                 // reader restarted, so the removal event raised by that restart is observed.
-                Task<IReaderModel> seProcessorSlotDissapearTask = GetDeviceWhenDisappearAsync(IsSeProcessorInterfaceDevice, tokenSource.Token);
+                Task<IReaderModel> seProcessorSlotDisappearTask = GetDeviceWhenDisappearAsync(IsSeProcessorInterfaceDevice, tokenSource.Token);
                 {
                     OpenCommunicationChannel(seProcessor, false);
 
@@ -316,7 +316,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
 
                 // The task is cancelled when the timeout fires; WaitAny does not throw for that, so
                 // the timeout is reported below.
-                Task.WaitAny(seProcessorSlotDissapearTask);
+                Task.WaitAny(seProcessorSlotDisappearTask);
 
                 if (tokenSource.IsCancellationRequested)
                 {
@@ -467,12 +467,12 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
             // through BitConverter; on a little-endian host the prefix 10 00 means 16 bytes. A
             // line shorter than two bytes makes ToInt16 throw, which the caller reports as an
             // update failure.
-            int upload_length = BitConverter.ToInt16(lineArray.Take(2).ToArray(), startIndex: 0);
+            int uploadLength = BitConverter.ToInt16(lineArray.Take(2).ToArray(), startIndex: 0);
             byte[] assembliesDataArray = lineArray.Skip(2).ToArray();
 
             // The payload after the prefix must match the declared length exactly, so a truncated
             // or padded line stops the upload before anything is sent for it.
-            if (assembliesDataArray.Length != upload_length)
+            if (assembliesDataArray.Length != uploadLength)
             {
                 throw new ReaderUpdateException("Approached invalid SE Processor assemblies update command");
             }
@@ -482,9 +482,9 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
 
         private void DeleteAssemblies(BaseReaderModel seProcessorSlot)
         {
-            IRequest deleteFirmwareRequest = seProcessorSlot.ReaderApi.RequestsFactory.CreateSEProcessorDeleteAssembliesRequest();
-            seProcessorSlot.ReaderApi.SendRequest(deleteFirmwareRequest);
-            ValidateResponseError(deleteFirmwareRequest.CheckAndDecodeResponse(), "Failed to clear the SE Processor assemblies storage memory.");
+            IRequest deleteAssembliesRequest = seProcessorSlot.ReaderApi.RequestsFactory.CreateSEProcessorDeleteAssembliesRequest();
+            seProcessorSlot.ReaderApi.SendRequest(deleteAssembliesRequest);
+            ValidateResponseError(deleteAssembliesRequest.CheckAndDecodeResponse(), "Failed to clear the SE Processor assemblies storage memory.");
         }
 
         private void InitializeBackupDataInInternalStore(BaseReaderModel seProcessor)
