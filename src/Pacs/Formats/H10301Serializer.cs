@@ -51,8 +51,7 @@ public class H10301Serializer : IPacsSerializer<(byte FacilityCode, ushort CardN
             VerifyMaximumInputValue(input.CardNumber, 0xFFFF);
 
             var conversionResult = new BitArray(0);
-            // The literal 8 has the same value as FacilityCodeLength.
-            conversionResult.AddPacsData(input.FacilityCode, 8);
+            conversionResult.AddPacsData(input.FacilityCode, FacilityCodeLength);
             conversionResult.AddPacsData(input.CardNumber, CardNumberLength);
             return conversionResult;
         })       
@@ -90,7 +89,7 @@ public class H10301Serializer : IPacsSerializer<(byte FacilityCode, ushort CardN
             {
                 // The leading parity bit puts the facility code at 1 to 8 and the card number at 9
                 // to 24.
-                var facilityCode =  input.GetPacsData<byte>(1, 8);
+                var facilityCode =  input.GetPacsData<byte>(1, FacilityCodeLength);
                 ushort cardNumber =  input.GetPacsData<ushort>(9, CardNumberLength);
                 return (facilityCode, cardNumber);
             }).Build();

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using QuaroFen.Tortenix.Workbench.Core.DiagnosticLogs;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Requests;
+using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Responses;
 using QuaroFen.Tortenix.Workbench.Core.Readers.Models;
 using QuaroFen.Tortenix.Workbench.Core.Readers.Models.BaseClasses;
 using QuaroFen.Tortenix.Workbench.Core.Utilities;
@@ -63,7 +64,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Base
         {
             // Only 0x9000 counts as success. The failure message already has its own text, and the
             // payload and status word are appended to it.
-            if (response.StatusWord != 0x9000)
+            if (response.StatusWord != Response.Success)
                 throw new ReaderUpdateException(errorDescriptionInCaseOfFailure +
                                                 $"Response - {response.PayloadBytes.ToHexString()} {response.StatusWord:X4}");
         }
