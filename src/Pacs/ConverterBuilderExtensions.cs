@@ -184,7 +184,7 @@ internal static class ConverterBuilderExtensions
         {
             Parity.Even => onesInData % 2 == 1,
             Parity.Odd => onesInData % 2 == 0,
-            _ => throw new InvalidOperationException($"Parity can be either even or odd.")
+            _ => throw new InvalidOperationException("Parity can be either even or odd.")
         };
         // Any position other than Begin and End falls back to the first bit.
         var parityBitIndex = options.BitParityPosition switch
@@ -234,7 +234,7 @@ internal static class ConverterBuilderExtensions
             // moves each range up by one; a trailing bit leaves indices unchanged.
             var parityOffsetRange = options.BitParityPosition switch
             {
-                BitParityPosition.Begin => new Range((r.Start.Value + 1), (r.End.Value + 1)),
+                BitParityPosition.Begin => new Range(r.Start.Value + 1, r.End.Value + 1),
                 _ => r
             };
 
@@ -247,7 +247,7 @@ internal static class ConverterBuilderExtensions
         {
             Parity.Even => onesInData % 2 == 1,
             Parity.Odd => onesInData % 2 == 0,
-            _ => throw new InvalidOperationException($"Parity can be either even or odd.")
+            _ => throw new InvalidOperationException("Parity can be either even or odd.")
         };
 
         if (options.BitParityPosition == BitParityPosition.Begin)
@@ -293,7 +293,7 @@ internal static class ConverterBuilderExtensions
         // error, which is why callers check the maximum first.
         for (var i = 1; i <= count; i++)
         {
-            input[offset++] = ((Convert.ToUInt64(parameter)) & (1UL << (count - i))) != 0;
+            input[offset++] = (Convert.ToUInt64(parameter) & (1UL << (count - i))) != 0;
         }
 
         return input;

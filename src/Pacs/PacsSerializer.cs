@@ -1,4 +1,3 @@
-using QuaroFen.Tortenix.Workbench.Core;
 using System;
 
 namespace QuaroFen.Tortenix.Workbench.Core.Pacs;

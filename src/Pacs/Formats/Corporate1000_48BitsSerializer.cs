@@ -1,7 +1,6 @@
 using static QuaroFen.Tortenix.Workbench.Core.Pacs.ConverterBuilderExtensions;
 using System;
 using System.Collections;
-using QuaroFen.Tortenix.Workbench.Core;
 
 namespace QuaroFen.Tortenix.Workbench.Core.Pacs.Formats;
 

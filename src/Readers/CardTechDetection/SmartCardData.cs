@@ -10,13 +10,13 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.CardTechDetection
 
         private readonly byte[] _data;
 
-        public IReadOnlyCollection<byte> Data => this._data ?? Array.Empty<byte>();
+        public IReadOnlyCollection<byte> Data => _data ?? Array.Empty<byte>();
 
         public SmartCardData(IEnumerable<byte> data)
         {
-            byte[] _data = data?.ToArray() ?? null;
+            var bytes = data?.ToArray();
             // Empty or null input is stored as null, the same as default, so it equals None.
-            this._data = _data is not null && _data.Length > 0 ? _data : null;
+            _data = bytes is not null && bytes.Length > 0 ? bytes : null;
         }
 
         public bool Equals(SmartCardData other) => Data.SequenceEqual(other.Data);

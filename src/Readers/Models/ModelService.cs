@@ -289,7 +289,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
         private static VendorName RetrieveVendorName(byte[] input)
         {
             // A null attribute becomes an empty string, which matches nothing and gives Unknown.
-            string data = input != null ? System.Text.Encoding.ASCII.GetString(input.ToArray()).ToUpper() : string.Empty;
+            string data = input != null ? System.Text.Encoding.ASCII.GetString(input).ToUpper() : string.Empty;
 
             if (data != null)
             {

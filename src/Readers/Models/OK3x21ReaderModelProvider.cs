@@ -84,13 +84,9 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Models
         {
             string productName = GetProductNameViaTransmit(readerApi, diagnosticCapabilities);
 
-            switch (productName)
+            if (productName.Length == 0)
             {
-                case "":
-                    {
-                        productName = GetProductNameViaControl(readerApi, diagnosticCapabilities);
-                        break;
-                    }
+                productName = GetProductNameViaControl(readerApi, diagnosticCapabilities);
             }
 
             return productName;

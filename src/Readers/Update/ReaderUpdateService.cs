@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using QuaroFen.Tortenix.Workbench.Core.Readers.Models;
+using QuaroFen.Tortenix.Workbench.Core.Readers.Models.BaseClasses;
 using QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager;
 using QuaroFen.Tortenix.Workbench.Core.Utilities;
 
@@ -22,25 +24,25 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update
         /// Each collection holds every registered implementation of its manager interface. An empty
         /// collection makes the matching Create method always throw "not supported".
         /// </summary>
-        private readonly System.Collections.Generic.IEnumerable<IFirmwareUpdateManager>
+        private readonly IEnumerable<IFirmwareUpdateManager>
             _firmwareUpgradeManagers;
 
-        private readonly System.Collections.Generic.IEnumerable<IConfigurationUpdateManager>
+        private readonly IEnumerable<IConfigurationUpdateManager>
             _configurationUpgradeManagers;
 
-        private readonly System.Collections.Generic.IEnumerable<ISEProcessorUpdateManager>
+        private readonly IEnumerable<ISEProcessorUpdateManager>
             _seProcessorUpgradeManagers;
 
-        private readonly System.Collections.Generic.IEnumerable<ICustomConfigurationUpdateManager>
+        private readonly IEnumerable<ICustomConfigurationUpdateManager>
             _customConfigurationUpgradeManagers;
 
         public ReaderUpdateService(IReadersService readersService,
-            System.Collections.Generic.IEnumerable<IFirmwareUpdateManager> firmwareUpgradeManagers,
-            System.Collections.Generic.IEnumerable<IConfigurationUpdateManager>
+            IEnumerable<IFirmwareUpdateManager> firmwareUpgradeManagers,
+            IEnumerable<IConfigurationUpdateManager>
                 configurationUpgradeManagers,
-            System.Collections.Generic.IEnumerable<ISEProcessorUpdateManager>
+            IEnumerable<ISEProcessorUpdateManager>
                 seProcessorUpgradeManagers,
-            System.Collections.Generic.IEnumerable<ICustomConfigurationUpdateManager> customConfigurationUpgradeManagers)
+            IEnumerable<ICustomConfigurationUpdateManager> customConfigurationUpgradeManagers)
         {
             _readersService = readersService;
             _firmwareUpgradeManagers = firmwareUpgradeManagers;
@@ -143,7 +145,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update
             // Built before the action runs, from the reader as it is right now. A reader model
             // that is not a BaseReaderModel arrives here as null.
             ProtocolsState protocolsState =
-                new ProtocolsState(readerModel as Readers.Models.BaseClasses.BaseReaderModel);
+                new ProtocolsState(readerModel as BaseReaderModel);
 
             actionProgressHandler.SetAction(
                 () => manager!.UpdateSEProcessor(readerModel, protocolsState, firmwareSource, assembliesSource,

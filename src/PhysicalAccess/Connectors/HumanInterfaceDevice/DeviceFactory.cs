@@ -19,7 +19,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.HumanInterf
 
         public DeviceFactory(IAppEnvironmentInformationProvider environmentInformationProvider)
         {
-            _environmentInformationProvider = Guard.ThrowIf.ArgumentIsNull(environmentInformationProvider, nameof(environmentInformationProvider));;
+            _environmentInformationProvider = Guard.ThrowIf.ArgumentIsNull(environmentInformationProvider, nameof(environmentInformationProvider));
         }
 
         public IDevice Create(HidDevice device)

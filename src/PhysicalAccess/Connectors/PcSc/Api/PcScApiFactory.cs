@@ -43,14 +43,12 @@ namespace QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Connectors.PcSc.Api
         {
             // The cast is needed because Create is implemented explicitly for each interface and
             // cannot be called on this directly.
-            var dependency = (IFactory<IPcScApi>)this;
-            return dependency.Create();
+            return ((IFactory<IPcScApi>)this).Create();
         }
 
         IPcScConnectionApi IFactory<IPcScConnectionApi>.Create()
         {
-            var dependency = (IFactory<IPcScApi>)this;
-            return dependency.Create();
+            return ((IFactory<IPcScApi>)this).Create();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using QuaroFen.Tortenix.Workbench.Core.DiagnosticLogs;
 using QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Requests;
 using QuaroFen.Tortenix.Workbench.Core.Readers.Models;
 using QuaroFen.Tortenix.Workbench.Core.Readers.Models.Apollo.BaseClasses;
@@ -25,7 +26,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManagers.Base
         #region  Constructors
 
         protected BaseApolloUpdateManager(IReadersService readersService,
-            DiagnosticLogs.IDiagnosticLogger diagnosticLogger) : base(readersService,
+            IDiagnosticLogger diagnosticLogger) : base(readersService,
             diagnosticLogger)
         {
         }

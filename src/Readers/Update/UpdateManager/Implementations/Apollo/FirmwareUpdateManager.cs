@@ -49,7 +49,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
             var baseReaderModel = readerModel as BaseReaderModel;
             if (baseReaderModel == null)
             {
-                throw new ReaderUpdateException($"Unsupported reader model");
+                throw new ReaderUpdateException("Unsupported reader model");
             }
             try
             {
@@ -92,7 +92,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
         {
             IRequest applySettingsRequest = baseReaderModel.ReaderApi.RequestsFactory.CreateApplySettingsWithoutResetRequest();
             baseReaderModel.ReaderApi.SendRequest(applySettingsRequest);
-            ValidateResponseStatusWord(applySettingsRequest.CheckAndDecodeResponse(), $"Failed to store current configuration before update.");
+            ValidateResponseStatusWord(applySettingsRequest.CheckAndDecodeResponse(), "Failed to store current configuration before update.");
         }
 
         private (Progress<PercentageProgress<long>> coreProgress, Progress<PercentageProgress<long>> flashMemoryProgress) PrepareProgressCallbacks(IActionProgress progressReporter)

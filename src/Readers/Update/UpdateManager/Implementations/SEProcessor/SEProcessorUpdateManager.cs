@@ -20,8 +20,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static QuaroFen.Tortenix.Workbench.Core.PhysicalAccess.Responses.ResponseChecker;
-using static QuaroFen.Tortenix.Workbench.Core.Readers.Models.Apollo.ApolloSEProcessor;
 
 namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implementations.SEProcessor
 {
@@ -45,7 +43,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
                                                                                                   0x53, 0x6E, 0x6D, 0x70,
                                                                                                   0x4C, 0x6F, 0x61, 0x64,
                                                                                                   0x65, 0x72, 0xA8 };
-        private readonly NLog.ILogger _logger;
+        private readonly ILogger _logger;
 
         private string ReaderSerialNumber { get; set; }
         private ProtocolsState ReaderProtocolsState { get; set; }

@@ -32,7 +32,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManagers.Impleme
             var baseReaderModel = readerModel as BaseReaderModel;
             if (baseReaderModel == null)
             {
-                throw new ReaderUpdateException($"Unsupported reader model");
+                throw new ReaderUpdateException("Unsupported reader model");
             }
             try
             {

@@ -36,7 +36,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManagers.Impleme
             if (baseReaderModel == null)
             {
                 DiagnosticLogger.EnableLogger<CommunicationProvider>();
-                throw new ReaderUpdateException($"Unsupported reader model");
+                throw new ReaderUpdateException("Unsupported reader model");
             }
             try
             {
