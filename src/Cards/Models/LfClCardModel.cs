@@ -5,7 +5,7 @@ namespace QuaroFen.Tortenix.Workbench.Core.Cards.Models
     using QuaroFen.Tortenix.Workbench.Core.Readers.ReaderAPIs;
 
     /// <summary>
-    /// A card model for for low frequency, contactless cards.
+    /// A card model for low frequency, contactless cards.
     /// </summary>
     internal class LfClCardModel : IdentifiableCardModel
     {

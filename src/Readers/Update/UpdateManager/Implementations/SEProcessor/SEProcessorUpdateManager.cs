@@ -415,9 +415,9 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
 
         private void SwitchSEProcessorSlot(BaseReaderModel baseReaderModel, SEProcessorPcScInterfaceState state)
         {
-            IRequest seProcessorOpenSlot = baseReaderModel.ReaderApi.RequestsFactory.CreateSEProcessorPcScInterfaceSetStateRequest(state);
-            baseReaderModel.ReaderApi.SendRequest(seProcessorOpenSlot);
-            ValidateResponseError(seProcessorOpenSlot.CheckAndDecodeResponse(), "Failed to open SE Processor PC/SC interface (Step 1/2).");
+            IRequest setSlotStateRequest = baseReaderModel.ReaderApi.RequestsFactory.CreateSEProcessorPcScInterfaceSetStateRequest(state);
+            baseReaderModel.ReaderApi.SendRequest(setSlotStateRequest);
+            ValidateResponseError(setSlotStateRequest.CheckAndDecodeResponse(), "Failed to open SE Processor PC/SC interface (Step 1/2).");
         }
 
         private void EnableSnmpLoader(BaseReaderModel seProcessor)
@@ -497,9 +497,9 @@ namespace QuaroFen.Tortenix.Workbench.Core.Readers.Update.UpdateManager.Implemen
         /// </summary>
         private void LoadBackupDataFromInternalStore(BaseReaderModel seProcessor)
         {
-            IRequest savePermanentStorage = seProcessor.ReaderApi.RequestsFactory.CreateSEProcessorPersistentInitializationRequest();
-            seProcessor.ReaderApi.SendRequest(savePermanentStorage);
-            ValidateResponseError(savePermanentStorage.CheckAndDecodeResponse(), "Failed to recover configuration and media keys from permanent storage.");
+            IRequest persistentInitialization = seProcessor.ReaderApi.RequestsFactory.CreateSEProcessorPersistentInitializationRequest();
+            seProcessor.ReaderApi.SendRequest(persistentInitialization);
+            ValidateResponseError(persistentInitialization.CheckAndDecodeResponse(), "Failed to recover configuration and media keys from permanent storage.");
         }
 
         private IReaderModel GetAvailableSeProcessorModel()
